@@ -16,16 +16,16 @@ if([IO.Directory]::Exists($backup)){Write-Output "Backed up the current files to
 # The FLUO component is dropped from the pack here and, on install, added again at its end.
 $data=[IO.File]::ReadAllText($pack)|ConvertFrom-Json
 $components=@($data.components|Where-Object {$_.uid -ne 'dev.drift.client'})
-if($Uninstall){
- $data.components=[object[]]$components
- [IO.File]::WriteAllText($pack,($data|ConvertTo-Json -Depth 32),$utf8);Write-Output "Removed FLUO from $pack."
- foreach($file in @($patch,$jar)){if([IO.File]::Exists($file)){[IO.File]::Delete($file);Write-Output "Deleted $file."}}
- Write-Output 'FLUO is uninstalled.'
-}else{
+if(-not $Uninstall){
  [void][IO.Directory]::CreateDirectory([IO.Path]::GetDirectoryName($jar));[IO.File]::Copy($PayloadJar,$jar,$true);Write-Output "Copied the FLUO client to $jar."
  [void][IO.Directory]::CreateDirectory([IO.Path]::GetDirectoryName($patch))
  [IO.File]::WriteAllText($patch,'{"formatVersion":1,"uid":"dev.drift.client","version":"1.0.0","name":"FLUO","requires":[{"uid":"net.minecraft","equals":"1.8.9"}],"libraries":[{"name":"dev.drift:drift-client:1.0.0","MMC-hint":"local"}]}',$utf8);Write-Output "Wrote $patch."
- $data.components=[object[]]($components+[pscustomobject]@{uid='dev.drift.client';version='1.0.0';cachedName='FLUO';cachedVersion='1.0.0'})
- [IO.File]::WriteAllText($pack,($data|ConvertTo-Json -Depth 32),$utf8);Write-Output "Added FLUO to $pack."
- Write-Output 'FLUO is installed.'
+ $components+=[pscustomobject]@{uid='dev.drift.client';version='1.0.0';cachedName='FLUO';cachedVersion='1.0.0'}
 }
+$data.components=[object[]]$components
+[IO.File]::WriteAllText($pack,($data|ConvertTo-Json -Depth 32),$utf8)
+if($Uninstall){
+ Write-Output "Removed FLUO from $pack."
+ foreach($file in @($patch,$jar)){if([IO.File]::Exists($file)){[IO.File]::Delete($file);Write-Output "Deleted $file."}}
+ Write-Output 'FLUO is uninstalled.'
+}else{Write-Output "Added FLUO to $pack.";Write-Output 'FLUO is installed.'}
