@@ -17,7 +17,11 @@ static int mapCount;
 void pango_fc_font_map_set_config(void *map, void *config) {
 	void (*real)(void *, void *) = (void (*)(void *, void *))dlsym(RTLD_NEXT, "pango_fc_font_map_set_config");
 	real(map, config);
-	if (mapCount < 64) { maps[mapCount].map = map; maps[mapCount].config = config; mapCount++; }
+	/* Each map is kept once, with the config it uses now. */
+	int i = 0;
+	while (i < mapCount && maps[i].map != map) i++;
+	if (i == mapCount && mapCount < 64) mapCount++;
+	if (i < mapCount) { maps[i].map = map; maps[i].config = config; }
 }
 
 int FcConfigAppFontAddFile(void *config, const unsigned char *file) {
