@@ -39,7 +39,7 @@ namespace Drift.Setup {
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             // Row 7 holds the details box and takes all spare height, so only that box grows when
             // the window is resized. Every other row sizes to its content.
-            for (int i = 0; i < 10; i++) layout.RowStyles.Add(new RowStyle(i == 7 ? SizeType.Percent : SizeType.AutoSize, i == 7 ? 100 : 0));
+            for (int i = 0; i < layout.RowCount; i++) layout.RowStyles.Add(new RowStyle(i == 7 ? SizeType.Percent : SizeType.AutoSize, i == 7 ? 100 : 0));
             layout.Controls.Add(new Label { Text = "FLUO", AutoSize = true, Font = brandFont, UseCompatibleTextRendering = true, Margin = new Padding(0, 0, 0, 12) });
             layout.Controls.Add(new Label { Text = "Close Minecraft and FreeSM before installing or uninstalling.\r\nInstallation requires a vanilla Minecraft 1.8.9 FreeSM instance.", AutoSize = true, Margin = new Padding(0, 0, 0, 18) });
             layout.Controls.Add(new Label { Text = "FreeSM data folder", AutoSize = true });
@@ -122,7 +122,7 @@ namespace Drift.Setup {
                 folder.Select(folder.TextLength, 0);
                 // Focus goes to the first enabled action, falling back to the search button when
                 // no instance can be installed or uninstalled.
-                ActiveControl = install.Enabled ? (Control)install : uninstall.Enabled ? (Control)uninstall : refresh;
+                ActiveControl = install.Enabled ? install : uninstall.Enabled ? uninstall : refresh;
             };
         }
 
