@@ -10,25 +10,25 @@ namespace Drift.Setup {
      // endings are normalised so CRLF files match.
      string config=File.ReadAllText(Path.Combine(directory,"instance.cfg"));if(!config.Replace("\r","").Contains("InstanceType=OneSix\n"))continue;
      Dictionary<string,object> pack=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(directory,"mmc-pack.json")));
-     bool minecraft=false;bool lwjgl=false;bool onlyStandardComponents=true;bool hasFluoComponent=false;
+     bool minecraft=false;bool lwjgl=false;bool onlyStandardComponents=true;bool hasFluo=false;
      foreach(Dictionary<string,object> component in (System.Collections.IEnumerable)pack["components"]) {
       // Falls back to cachedVersion when version is absent; if both are missing, version stays
       // null and the comparisons below are false.
       string uid=(string)component["uid"];object version;if(!component.TryGetValue("version",out version))component.TryGetValue("cachedVersion",out version);
       if(uid=="net.minecraft")minecraft=(string)version=="1.8.9";
       else if(uid=="org.lwjgl")lwjgl=(string)version=="2.9.4-nightly-20150209";
-      else if(uid=="dev.drift.client")hasFluoComponent=true;
+      else if(uid=="dev.drift.client")hasFluo=true;
       else onlyStandardComponents=false;
      }
      // An existing install is also detected from its leftover patch or library file, even without
      // a pack component.
-     hasFluoComponent=hasFluoComponent || File.Exists(Path.Combine(directory,"patches","dev.drift.client.json")) || File.Exists(Path.Combine(directory,"libraries","drift-client-1.0.0.jar"));
+     hasFluo=hasFluo || File.Exists(Path.Combine(directory,"patches","dev.drift.client.json")) || File.Exists(Path.Combine(directory,"libraries","drift-client-1.0.0.jar"));
      // Profiles that can be neither installed into nor cleaned up are hidden.
-     bool compatible=minecraft && lwjgl && onlyStandardComponents;if(!compatible && !hasFluoComponent)continue;
+     bool compatible=minecraft && lwjgl && onlyStandardComponents;if(!compatible && !hasFluo)continue;
      string id=Path.GetFileName(directory);string name=id;
      // The last name= line wins; a blank name falls back to the folder name.
      foreach(string line in config.Split('\n'))if(line.StartsWith("name=",StringComparison.Ordinal))name=line.Substring(5).Trim();
-     result.Add(new Instance {Id = id,Name=string.IsNullOrWhiteSpace(name)?id:name,CanInstall=compatible,HasFluo=hasFluoComponent});
+     result.Add(new Instance {Id = id,Name=string.IsNullOrWhiteSpace(name)?id:name,CanInstall=compatible,HasFluo=hasFluo});
     }catch(IOException){
     }catch(UnauthorizedAccessException){
     }catch(ArgumentException){
