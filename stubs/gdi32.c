@@ -27,7 +27,8 @@ void pango_fc_font_map_set_config(void *map, void *config) {
 int FcConfigAppFontAddFile(void *config, const unsigned char *file) {
 	int added = ((AddFile)dlsym(RTLD_NEXT, "FcConfigAppFontAddFile"))(config, file);
 	void (*changed)(void *) = (void (*)(void *))dlsym(RTLD_DEFAULT, "pango_fc_font_map_config_changed");
-	for (int i = 0; i < mapCount; i++) if (config != NULL && maps[i].config == config && changed != NULL) changed(maps[i].map);
+	if (config != NULL && changed != NULL)
+		for (int i = 0; i < mapCount; i++) if (maps[i].config == config) changed(maps[i].map);
 	return added;
 }
 
